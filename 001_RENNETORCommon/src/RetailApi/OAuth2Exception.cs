@@ -1,0 +1,14 @@
+using System.Net;
+
+namespace RENNETOR.Common.RetailApi
+{
+    /// <summary>
+    /// Carries the HTTP status and, when the body parsed, the OAuth2 error payload.
+    /// </summary>
+    public class OAuth2Exception : ApiException
+    {
+        public HttpStatusCode StatusCode { get; }
+        public string ReasonPhrase { get; }
+        public OAuth2ErrorResponse? ErrorResponse { get; }
+    }
+}
