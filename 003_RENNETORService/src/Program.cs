@@ -14,10 +14,11 @@ internal class Program {
                 services.AddHostedService<Service>();
             })
             .ConfigureLogging((_, logging) => {
-                logging.AddEventLog(settings => {
-                    settings.LogName = "Application";
-                    settings.SourceName = "Elreza Hardware Connector";
-                });
+                if (OperatingSystem.IsWindows())
+                    logging.AddEventLog(settings => {
+                        settings.LogName = "Application";
+                        settings.SourceName = "Elreza Hardware Connector";
+                    });
             })
 #if DEBUG
             .ConfigureAppConfiguration((context, config) => {

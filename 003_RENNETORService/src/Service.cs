@@ -49,9 +49,9 @@ public class Service : BackgroundService
 
 		_logger.LogInformation("Initialization complete — waiting for messages");
 
-		// Both loops share the host token; each returns only on cancellation or, for the device
-		// manager, after an error.
-		Task[] tasks = [RunWebSocketClient(cancellationToken), RunDeviceManager(cancellationToken)];
+		// The loops share the host token; each returns only on cancellation or, for the device
+		// manager and the local message server, after errors.
+		Task[] tasks = [RunWebSocketClient(cancellationToken), RunDeviceManager(cancellationToken), RunLocalMessageServer(cancellationToken)];
 		await Task.WhenAll(tasks);
 
 		_serviceCancellationToken = null;

@@ -1,0 +1,8 @@
+namespace RENNETOR.Common.Devices;
+
+/// <summary>
+/// Represents a payment terminal device.
+/// </summary>
+public interface IPaymentTerminalDevice : IDevice
+{
+}
