@@ -13,8 +13,8 @@ namespace RENNETOR.Plugins.WindowsPrinters
             Plugin = plugin;
             DeviceId = deviceId;
             AvailablePageSettings = availablePageSettings;
-            // Starts online; only SetStatus changes it.
-            Status = DeviceStatus.Online;
+            // Starts available; only SetStatus changes it.
+            Status = DeviceStatus.Available;
             StatusMessage = null;
         }
 

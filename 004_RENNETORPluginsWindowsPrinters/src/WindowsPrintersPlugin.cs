@@ -245,12 +245,12 @@ namespace RENNETOR.Plugins.WindowsPrinters
                         // Example: message "Printer offline." with suggestion "Check the cable."
                         // gives "Printer offline. Check the cable.".
                         string statusMessage = ex.Suggestion == null ? ex.Message : ex.Message + " " + ex.Suggestion;
-                        _ = printRequest.DeviceManager.UpdateDeviceRequestStatus(printRequest, DeviceRequestStatus.Error, statusMessage);
+                        printRequest.DeviceManager.UpdateDeviceRequestStatus(printRequest, DeviceRequestStatus.Failed, statusMessage);
                     }
                     catch (Exception ex)
                     {
                         Logger.LogError(ex, "Error while sending PDF to printer: {Message}", ex.Message);
-                        _ = printRequest.DeviceManager.UpdateDeviceRequestStatus(printRequest, DeviceRequestStatus.Error, ex.ToString());
+                        printRequest.DeviceManager.UpdateDeviceRequestStatus(printRequest, DeviceRequestStatus.Failed, ex.ToString());
                     }
                 }
                 catch (OperationCanceledException)
@@ -299,14 +299,14 @@ namespace RENNETOR.Plugins.WindowsPrinters
                         string? requestStatusMessage;
                         if (status.IsCompleted)
                         {
-                            requestStatus = status.IsInError ? DeviceRequestStatus.Error : DeviceRequestStatus.Success;
+                            requestStatus = status.IsInError ? DeviceRequestStatus.Failed : DeviceRequestStatus.Completed;
                             // Completed jobs are removed so they are reported once and the
                             // dictionary does not grow.
                             _ = _printJobs.TryRemove(connectorJob.Name, out _);
                         }
                         else
                         {
-                            requestStatus = DeviceRequestStatus.Printing;
+                            requestStatus = DeviceRequestStatus.InProgress;
                         }
 
                         // Example: 3 of 10 pages gives "Printed 3 / 10 pages"; outside printing
@@ -317,7 +317,7 @@ namespace RENNETOR.Plugins.WindowsPrinters
                         // device manager.
                         if (requestStatus != connectorJob.Request.Status || requestStatusMessage != connectorJob.Request.StatusMessage)
                         {
-                            _ = connectorJob.Request.DeviceManager.UpdateDeviceRequestStatus(
+                            connectorJob.Request.DeviceManager.UpdateDeviceRequestStatus(
                                 connectorJob.Request,
                                 requestStatus,
                                 requestStatusMessage
@@ -422,7 +422,7 @@ namespace RENNETOR.Plugins.WindowsPrinters
             if (request is not PrinterDeviceRequest printerRequest)
             {
                 Logger.LogError("Plugin only accepts printer requests");
-                _ = request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.InvalidRequest, null);
+                request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.Rejected, null);
                 return;
             }
 
@@ -430,19 +430,19 @@ namespace RENNETOR.Plugins.WindowsPrinters
             if (!_printerDevices.Contains<IDevice>(printerRequest.Device))
             {
                 Logger.LogError("Device '{Device}' is not managed by plugin", printerRequest.Device.DeviceId);
-                _ = request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.InvalidRequest, null);
+                request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.Rejected, null);
                 return;
             }
 
             if (_printRequests.Writer.TryWrite(printerRequest))
             {
                 Logger.LogDebug("Request written to queue");
-                _ = request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.Pending, null);
+                request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.Accepted, null);
             }
             else
             {
                 Logger.LogError("Failed to write device request to queue");
-                _ = request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.Error, null);
+                request.DeviceManager.UpdateDeviceRequestStatus(request, DeviceRequestStatus.Failed, null);
             }
         }
 
