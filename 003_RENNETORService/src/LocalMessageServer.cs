@@ -63,11 +63,14 @@ public class LocalMessageServer : IDisposable {
         client.MessageClient.MessageReceived += MessageReceived;
         client.MessageClient.Closed += (_, _) => HandleClientClose(client);
         // The client is disposed whenever WatchAsync ends. Passing CancellationToken.None lets the
-        // continuation still run after cancellation.
-        client.ClientTask = client.MessageClient.WatchAsync(cancellationToken)
+        // continuation still run after cancellation. Watching starts only once the client is listed,
+        // so that the answer to a message already waiting reaches it.
+        var watchTask = new Task<Task>(() => client.MessageClient.WatchAsync(cancellationToken));
+        client.ClientTask = watchTask.Unwrap()
             .ContinueWith(_ => client.Dispose(), CancellationToken.None);
 
         _clients.Add(client);
+        watchTask.Start();
     }
 
     private void HandleClientClose(ConnectedClient client) {

@@ -33,6 +33,7 @@ public class MessageTests
 	{
 		var version = JsonSerializer.Deserialize<CodeVersion>("""{"major":2,"minor":"10","patch":3}""")!;
 		Assert.Equal((2, "10", 3), (version.Major.NumericPart, version.Minor.StringPart, version.Patch.NumericPart));
+		Assert.Equal("2.10.3", version.ToString());
 		Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<CodeVersion>("""{"major":true,"minor":1,"patch":0}"""));
 	}
 }

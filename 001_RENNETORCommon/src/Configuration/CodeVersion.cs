@@ -74,8 +74,7 @@ public class CodeVersion
     /// <inheritdoc />
     public override string ToString()
     {
-        // A numeric part renders with quotes, so (2, 10, 3) becomes "2"."10"."3" with the quotes,
-        // while string parts appear bare.
+        // Parts render bare, so (2, 10, 3) becomes 2.10.3.
         return $"{Major.ToString()}.{Minor.ToString()}.{Patch.ToString()}";
     }
 }
@@ -123,7 +122,7 @@ public readonly struct VersionPart
         if (StringPart != null)
             return StringPart;
         if (NumericPart != null)
-            return $"\"{NumericPart.ToString()}\"";
+            return NumericPart.ToString()!;
 
         // Only a default-initialized struct, e.g. default(VersionPart), can reach this point,
         // because both constructors set one of the parts.
