@@ -64,11 +64,17 @@ public sealed class ConfigFileBackup : IDisposable
 	public static string ConfigFile => Path.Combine(ConnectorState.ConfigFileDirectory, "config.json");
 	private readonly string? _saved = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
 
+	public ConfigFileBackup()
+	{
+		if (_saved != null)
+			File.Delete(ConfigFile);
+	}
+
 	public void Dispose()
 	{
 		if (_saved != null)
 			File.WriteAllText(ConfigFile, _saved);
-		else
+		else if (File.Exists(ConfigFile))
 			File.Delete(ConfigFile);
 	}
 }
