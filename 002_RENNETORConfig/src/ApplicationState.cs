@@ -1,6 +1,5 @@
 using RENNETOR.Common.Configuration;
 using RENNETOR.Common.RetailApi;
-using RENNETOR.Common.RetailApi.Dto;
 using System.Windows;
 using System.ComponentModel;
 using Microsoft.Extensions.Logging;

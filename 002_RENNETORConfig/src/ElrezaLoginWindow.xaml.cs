@@ -156,7 +156,7 @@ namespace RENNETOR.Config
         return;
       }
 
-      var derivedBaseUri = template.Replace("{company}", company);
+      var derivedBaseUri = template.Replace("{customerCode}", company);
       if (!Uri.TryCreate(derivedBaseUri, UriKind.Absolute, out _))
       {
         Logger.LogWarning(

@@ -42,7 +42,7 @@ namespace RENNETOR.Config
       try
       {
         ApplicationState.LoadingStatus = "Token-informatie ophalen...";
-        await ApplicationState.FetchTokenInfo();
+        await ApplicationState.FetchTokenInfo(CancellationToken.None);
       }
       catch (Exception exception)
       {
