@@ -9,7 +9,7 @@ dotnet build RENNETOR.slnx
 api=http://127.0.0.1:5080
 (cd stubs/RetailApi/bin/Debug/net10.0 && exec dotnet RetailApi.dll) &
 api_pid=$!
-trap "kill $api_pid" EXIT
+trap "kill $api_pid 2>/dev/null" EXIT
 until curl -s -o /dev/null $api; do sleep 0.2; done
 
 config=/usr/share/RENNETOR/config.json
@@ -22,12 +22,9 @@ if [ "$(curl -s -o /dev/null -w '%{http_code}' -H "Authorization: Bearer $stored
   access=$(python3 -c 'import json,sys; print(json.loads(sys.argv[1])["access_token"])' "$token")
   entries=$(curl -s -H "Authorization: Bearer $access" $api/v3/api/hardware/connectors)
   mkdir -p "$(dirname $config)"
-  python3 - "$token" "$entries" > $config <<'PY'
-import datetime, json, sys
-token = json.loads(sys.argv[1])
-token["ExpiresAt"] = (datetime.datetime.now() + datetime.timedelta(seconds=token["expires_in"])).isoformat()
-print(json.dumps({"ApiToken": token, "ConfigEntry": json.loads(sys.argv[2])["data"][0]}))
-PY
+  # No ExpiresAt is stored, so the service refreshes the token at start and stores the new one.
+  python3 -c 'import json,sys; print(json.dumps({"ApiToken": json.loads(sys.argv[1]), "ConfigEntry": json.loads(sys.argv[2])["data"][0]}))' \
+    "$token" "$entries" > $config
   echo "Signed in through the stand-in; stored configuration written to $config"
 fi
 
