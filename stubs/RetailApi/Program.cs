@@ -86,8 +86,8 @@ app.MapPost("/v3/oauth2/token", async (HttpRequest request) =>
 	}
 });
 
-app.MapGet("/v3/api/auth/info", (HttpContext context) => UserOf(context) == null ? Results.Unauthorized() :
-	Results.Ok(new JsonObject { ["company"] = data["company"]!.DeepClone(), ["user"] = UserOf(context), ["codeVersion"] = data["codeVersion"]!.DeepClone() }));
+app.MapGet("/v3/api/auth/info", (HttpContext context) => UserOf(context) is not { } user ? Results.Unauthorized() :
+	Results.Ok(new JsonObject { ["company"] = data["company"]!.DeepClone(), ["user"] = user, ["codeVersion"] = data["codeVersion"]!.DeepClone() }));
 
 app.MapGet("/v3/api/hardware/connectors", (HttpContext context) => UserOf(context) == null ? Results.Unauthorized() :
 	Results.Ok(new JsonObject { ["data"] = new JsonArray(connectors.Select(c => (JsonNode)WithoutConfiguration(c!)).ToArray()) }));
