@@ -29,7 +29,7 @@ namespace RENNETOR.Config
         /// </summary>
         public string? BaseUri { get => _state.BaseUri.ToString(); set { _state.BaseUri = new Uri(value); OnPropertyChanged(); } }
         public bool HasBaseUriOverride => _state.HasBaseUriOverride;
-        public ConfigEntry? ConfigEntry { get => _state.ConfigEntry; set { _state.ConfigEntry = value; OnPropertyChanged(); OnPropertyChanged("ConfigName"); } }
+        public ConfigEntry? ConfigEntry { get => _state.ConfigEntry; set { _state.ConfigEntry = value; OnPropertyChanged(); OnPropertyChanged("ConfigName"); OnPropertyChanged("ConfigurationNoticeVisible"); } }
         public ApiSetup ApiSetup => _state.ApiSetup;
         public string? ConfigName => _state.ConfigEntry?.Name ?? "Geen configuratie geselecteerd";
         public string? Company => _state.ApiTokenInfo?.Company;
@@ -61,6 +61,7 @@ namespace RENNETOR.Config
                 OnPropertyChanged("HasToken");
                 OnPropertyChanged("TokenInfoVisible");
                 OnPropertyChanged("LoginNoticeVisible");
+                OnPropertyChanged("ConfigurationNoticeVisible");
                 FetchAvailableConfigEntries();
             } 
         }
@@ -124,6 +125,11 @@ namespace RENNETOR.Config
                     _state.ConfigEntry = _configEntryList.Entries.FirstOrDefault(
                         entry => entry.Id == _state.ConfigEntry.Id);
                 }
+                OnPropertyChanged("AvailableConfigEntries");
+                OnPropertyChanged("CanSelectConfig");
+                OnPropertyChanged("ConfigEntry");
+                OnPropertyChanged("ConfigName");
+                OnPropertyChanged("ConfigurationNoticeVisible");
             }
             catch (Exception ex)
             {
@@ -158,6 +164,7 @@ namespace RENNETOR.Config
             OnPropertyChanged("CanSelectConfig");
             OnPropertyChanged("ConfigEntry");
             OnPropertyChanged("ConfigName");
+            OnPropertyChanged("ConfigurationNoticeVisible");
         }
         /// <summary>
         /// The unsaved flag is cleared only after the write returns; if the write throws, it stays
