@@ -69,11 +69,11 @@ app.MapPost("/v3/oauth2/token", async (HttpRequest request) =>
 	var form = await request.ReadFormAsync();
 	if (form["client_id"] != clientId)
 		return OAuthError("invalid_client", "Unknown client");
+	if (form["client_secret"] != clientSecret)
+		return OAuthError("invalid_client", "Wrong client secret");
 	switch ((string?)form["grant_type"])
 	{
 		case "authorization_code":
-			if (form["client_secret"] != clientSecret)
-				return OAuthError("invalid_client", "Wrong client secret");
 			if (!codes.TryRemove((string?)form["code"] ?? "", out var redirectUri) || redirectUri != form["redirect_uri"])
 				return OAuthError("invalid_grant", "Unknown or used authorization code");
 			return IssueToken();

@@ -7,16 +7,19 @@ using RENNETOR.Common.Plugins;
 namespace RENNETOR.Tests;
 
 /// <summary>
-/// Options of the small plugin below: two required options and one with a default.
+/// Options of the small plugin below: two required options and one whose default is not the type's default.
 /// </summary>
-public record TestPluginOptions(string host, int port, bool verbose = false) : IPluginOptions;
+public record TestPluginOptions(string host, int port, bool verbose = true) : IPluginOptions;
 
 /// <summary>
-/// A small plugin for the tests; it records the requests submitted to it.
+/// A small plugin for the tests; it records the requests submitted to it. Its second constructor is not one the
+/// plugin loader may pick.
 /// </summary>
 [PluginInfo("Test-plugin", "Plugin for the tests")]
-public class TestPlugin(IPluginContext<TestPluginOptions> context) : PluginBase<TestPluginOptions>(context)
+public class TestPlugin : PluginBase<TestPluginOptions>
 {
+	public TestPlugin(IPluginContext<TestPluginOptions> context, string unused) : this(context) { }
+	public TestPlugin(IPluginContext<TestPluginOptions> context) : base(context) { }
 	public TestPluginOptions PluginOptions => Options;
 	public override Task Initialize() => Task.CompletedTask;
 	public override Task RunAsync(CancellationToken cancellationToken) => Task.CompletedTask;

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using RENNETOR.Common.Devices;
 using RENNETOR.Common.Messages;
@@ -27,6 +29,29 @@ public class WindowsPrintersPluginTests
 		var plugin = Instantiate();
 		Assert.Equal("RENNETOR.Plugins.WindowsPrinters.WindowsPrintersPlugin", plugin.GetType().FullName);
 		Assert.Equal("printers", plugin.InstanceName);
+	}
+
+	[Fact]
+	public void DllWithAnUnresolvableReferenceDoesNotHideThePlugin()
+	{
+		// Broken.dll's public type derives from a type in Missing.dll, which is nowhere to be found.
+		var directory = Path.Combine(AppContext.BaseDirectory, "Plugins", "Broken");
+		Directory.CreateDirectory(directory);
+		try
+		{
+			var missing = new PersistedAssemblyBuilder(new AssemblyName("Missing"), typeof(object).Assembly);
+			var baseType = missing.DefineDynamicModule("Missing").DefineType("Missing.Base", TypeAttributes.Public);
+			baseType.CreateType();
+			var broken = new PersistedAssemblyBuilder(new AssemblyName("Broken"), typeof(object).Assembly);
+			broken.DefineDynamicModule("Broken").DefineType("Broken.Derived", TypeAttributes.Public, baseType).CreateType();
+			broken.Save(Path.Combine(directory, "Broken.dll"));
+
+			Assert.Equal("Windows-printers", Assert.Single(new PluginManager(TestPlugin.NewState()).GetAvailablePlugins()).Type);
+		}
+		finally
+		{
+			Directory.Delete(directory, true);
+		}
 	}
 
 	[Fact]

@@ -190,8 +190,7 @@ public class ConnectorState
         state.ApiToken = storedConfig.ApiToken;
         state.ConfigEntry = storedConfig.ConfigEntry;
         
-        // A stored file without a token makes this line throw NullReferenceException.
-        logger.LogInformation("Loaded stored configuration from disk. Token expires at: {TokenExpiryAt}", state.ApiToken.ExpiresAt);
+        logger.LogInformation("Loaded stored configuration from disk. Token expires at: {TokenExpiryAt}", state.ApiToken?.ExpiresAt);
 
         return state;
     }
@@ -323,9 +322,7 @@ public class ConnectorState
     /// <exception cref="TokenInfoFetchException">Thrown when the API token info could not be fetched.</exception>
     public async Task FetchTokenInfo(CancellationToken cancellationToken)
     {
-        // ApiClient is never null, so this check never fires; a missing token makes the API call
-        // itself fail.
-        if (ApiClient == null)
+        if (ApiToken == null)
             throw new TokenInfoFetchException("Cannot fetch token info without an API token");
 
         // Fetch and cache token info
@@ -343,7 +340,7 @@ public class ConnectorState
     /// </summary>
     public async Task FetchConfiguration(CancellationToken cancellationToken)
     {
-        if (ApiClient == null)
+        if (ApiToken == null)
             throw new ConfigFetchException("Cannot fetch configuration without an API token");
         // A config entry is required because the fetch is keyed on it.
         if (ConfigEntry == null)

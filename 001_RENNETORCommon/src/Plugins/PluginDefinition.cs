@@ -66,7 +66,7 @@ namespace RENNETOR.Common.Plugins
         {
             foreach (var constructor in pluginType.GetConstructors())
             {
-                var parameterType = constructor.GetParameters().SingleOrDefault()?.ParameterType;
+                var parameterType = constructor.GetParameters() is [var parameter] ? parameter.ParameterType : null;
                 if (parameterType is not null && parameterType.IsInterface && parameterType.IsGenericType && parameterType.GetGenericTypeDefinition() == typeof(IPluginContext<>))
                 {
                     return constructor;
@@ -83,8 +83,8 @@ namespace RENNETOR.Common.Plugins
 
         /// <summary>
         /// Matches option values to options constructor parameters by parameter name. Missing
-        /// parameters with defaults stay null in the array. All missing required names are reported
-        /// in one exception.
+        /// parameters with defaults get their declared default. All missing required names are
+        /// reported in one exception.
         /// </summary>
         private IPluginOptions CreateOptionsObject(IReadOnlyDictionary<string, JsonElement> optionValues)
         {
@@ -99,7 +99,11 @@ namespace RENNETOR.Common.Plugins
                 {
                     ctorParamValues[param.Position] = ConvertOptionToValue(param, value);
                 }
-                else if (!param.HasDefaultValue)
+                else if (param.HasDefaultValue)
+                {
+                    ctorParamValues[param.Position] = param.DefaultValue;
+                }
+                else
                 {
                     missingRequiredOptions = missingRequiredOptions ?? new List<string>();
                     missingRequiredOptions.Add(param.Name);

@@ -173,7 +173,20 @@ public class PluginManager
 
 			Logger.LogInformation("Probing DLL file {FileName}", assemblyPath);
 
-			foreach (var type in assembly.GetExportedTypes())
+			// Types that reference an assembly that cannot be resolved make this throw; such a DLL
+			// is skipped like one that does not load.
+			Type[] exportedTypes;
+			try
+			{
+				exportedTypes = assembly.GetExportedTypes();
+			}
+			catch (Exception e)
+			{
+				Logger.LogWarning(e, "Error while probing DLL file {FileName}: {Message}", assemblyPath, e.Message);
+				continue;
+			}
+
+			foreach (var type in exportedTypes)
 			{
 				if (typeof(IPlugin).IsAssignableFrom(type))
 				{

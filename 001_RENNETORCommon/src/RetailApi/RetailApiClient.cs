@@ -97,13 +97,21 @@ namespace RENNETOR.Common.RetailApi
                 throw new NoTokenException();
             }
 
-            var fuec = new FormUrlEncodedContent(new Dictionary<string, string?>
+            var form = new Dictionary<string, string?>
             {
                 ["client_id"] = _setup.ClientId,
                 ["redirect_uri"] = $"{ApiSetup.RedirectUri}",
                 ["grant_type"] = "refresh_token",
                 ["refresh_token"] = ApiToken.RefreshToken
-            });
+            };
+
+            // As with the authorization code, the secret is sent only when configured.
+            if (_setup.ClientSecret != null)
+            {
+                form.Add("client_secret", _setup.ClientSecret);
+            }
+
+            var fuec = new FormUrlEncodedContent(form);
 
             var response = await PostAsync(ResolveUri("/v3/oauth2/token"), fuec);
             await CheckOAuth2Response(response);
