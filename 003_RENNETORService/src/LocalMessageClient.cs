@@ -45,6 +45,8 @@ public class LocalMessageClient : IMessageClient {
             } catch (IOException e) {
                 _logger.LogWarning("Failed to read from stream: {ErrorMessage}", e.Message);
                 break;
+            } catch (OperationCanceledException) {
+                break;
             }
 
             if (cancellationToken.IsCancellationRequested) {

@@ -69,28 +69,33 @@ public class LocalMessageServer : IDisposable {
         client.ClientTask = watchTask.Unwrap()
             .ContinueWith(_ => client.Dispose(), CancellationToken.None);
 
-        _clients.Add(client);
+        lock (_clients) _clients.Add(client);
         watchTask.Start();
     }
 
     private void HandleClientClose(ConnectedClient client) {
-        _clients.Remove(client);
+        lock (_clients) _clients.Remove(client);
     }
 
     public void SendMessage(Message message) {
-        // broadcast to all clients
-        foreach (var client in _clients) {
-            // If one client's send throws, the exception propagates and the remaining clients are
-            // not sent the message.
-            client.MessageClient.SendMessage(message);
+        // broadcast to all clients; the lock keeps clients that connect or disconnect meanwhile
+        // from changing the list during the loop
+        lock (_clients) {
+            foreach (var client in _clients) {
+                // If one client's send throws, the exception propagates and the remaining clients are
+                // not sent the message.
+                client.MessageClient.SendMessage(message);
+            }
         }
     }
 
     public void Dispose() {
         // Iterating over a copy allows items to be removed from _clients inside the loop.
-        foreach (var client in _clients.ToList()) {
-            client.Dispose();
-            _clients.Remove(client);
+        lock (_clients) {
+            foreach (var client in _clients.ToList()) {
+                client.Dispose();
+                _clients.Remove(client);
+            }
         }
 
         _tcpListener.Stop();

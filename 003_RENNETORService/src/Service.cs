@@ -232,6 +232,7 @@ public class Service : BackgroundService
 				// Any exception ends the loop for good, including one from the inner cancellation
 				// if RunAsync throws on it, so devices stay stopped until the service restarts.
 				_logger.LogError(ex, "An error occured during operation of the device manager - shutting down");
+				_deviceManagerCancellationTokenSource = null;
 				break;
 			}
 
@@ -285,9 +286,8 @@ public class Service : BackgroundService
 		// configuration fails.
 		SendMessage(new ReloadingConfigMessage());
 
-		// Not awaited: the message handler returns at once, and any failure of the reload is left
-		// on the discarded task.
-		ReloadConfig();
+		// Not awaited: the message handler returns at once, and any failure of the reload is logged.
+		ReloadConfig().ContinueWith(task => _logger.LogError(task.Exception, "Failed to reload config: {Message}", task.Exception?.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
 	}
 
 	async Task ReloadConfig()

@@ -147,6 +147,29 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
 	}
 
 	[Fact]
+	public void AnswersReachEveryClientWhileOthersComeAndGo()
+	{
+		using var first = new LocalClient();
+		using var asker = new LocalClient();
+		using var stop = new CancellationTokenSource();
+		var comeAndGo = Task.Run(() =>
+		{
+			while (!stop.IsCancellationRequested)
+				new LocalClient().Dispose();
+		});
+		try
+		{
+			for (var i = 0; i < 50; i++)
+				asker.Ask("connectorInfoQuery", "connectorInfo");
+		}
+		finally
+		{
+			stop.Cancel();
+			comeAndGo.Wait();
+		}
+	}
+
+	[Fact]
 	public void UnknownDeviceRequestFails()
 	{
 		using var client = new LocalClient();

@@ -86,8 +86,10 @@ public class WebSocketMessageClient : IMessageClient
                 WebSocketMessage message;
                 try
                 {
-                    // loop until canceled, waiting on new message
-                    message = await ReadMessageAsync(cancellationToken);
+                    // loop until canceled, waiting on new message; null when the server closes
+                    if (await ReadMessageAsync(cancellationToken) is not { } received)
+                        break;
+                    message = received;
                 }
                 catch (JsonException e)
                 {
@@ -127,18 +129,18 @@ public class WebSocketMessageClient : IMessageClient
             }
         }
 
-        // CloseAsync runs only on an open socket. It uses the same token, so after cancellation
-        // the close itself may be cancelled at once.
-        if (_clientWebSocket.State == WebSocketState.Open)
+        // CloseAsync runs on a socket that is open or that the server is closing, and answers the
+        // server's close. It does not take the run's token, which may already be cancelled.
+        if (_clientWebSocket.State is WebSocketState.Open or WebSocketState.CloseReceived)
         {
             _logger.LogInformation("Disconnecting from WebSocket...");
-            await _clientWebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Terminating connection", cancellationToken);
+            await _clientWebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Terminating connection", CancellationToken.None);
         }
 
         _logger.LogDebug("Disconnected from WebSocket");
     }
 
-    private async Task<WebSocketMessage> ReadMessageAsync(CancellationToken cancellationToken)
+    private async Task<WebSocketMessage?> ReadMessageAsync(CancellationToken cancellationToken)
     {
         var buffer = new byte[BUFFER_SIZE];
         
@@ -152,14 +154,16 @@ public class WebSocketMessageClient : IMessageClient
         while (result is null || !result.EndOfMessage)
         {
             result = await _clientWebSocket.ReceiveAsync(buffer, cancellationToken);
+            if (result.MessageType == WebSocketMessageType.Close)
+                return null;
             ms.Write(buffer, 0, result.Count);
         }
 
         ms.Seek(0, SeekOrigin.Begin); // seek to beginning for read
         
-        // The result is taken to be non-null; a body of the JSON literal null would yield null
-        // here.
-        return JsonSerializer.Deserialize<WebSocketMessage>(ms)!;
+        // A body of the JSON literal null also yields null here, which ends the loop as a close
+        // does.
+        return JsonSerializer.Deserialize<WebSocketMessage>(ms);
     }
     
     /// <inheritdoc/>
