@@ -63,7 +63,7 @@ public class GdiPrintException(string message, string? suggestion = null, Except
                     "Verify the printer is installed and the name is correct. " +
                     "For network printers, ensure the print server is accessible."),
 
-            2000 => // Treated as the spooler not running
+            2161 => // NERR_SpoolerNotLoaded
                 ("The Print Spooler service is not running.",
                     "Start the Print Spooler service: Open Services (services.msc), find 'Print Spooler', and start it."),
 

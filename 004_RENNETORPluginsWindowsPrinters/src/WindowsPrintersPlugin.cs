@@ -288,10 +288,13 @@ namespace RENNETOR.Plugins.WindowsPrinters
                     foreach (PrintJob connectorJob in group)
                     {
                         GdiPrintJobStatus? status = statusList.FirstOrDefault(q => q.DocumentName == connectorJob.Name);
-                        // Not in the queue yet, or already gone; the job stays tracked and keeps
-                        // its last reported status.
+                        // The job is in the queue from StartDoc on, before it is tracked, so a job
+                        // that is not listed has been printed and removed by the spooler since the
+                        // last poll.
                         if (status == null)
                         {
+                            _ = _printJobs.TryRemove(connectorJob.Name, out _);
+                            connectorJob.Request.DeviceManager.UpdateDeviceRequestStatus(connectorJob.Request, DeviceRequestStatus.Completed, null);
                             continue;
                         }
 
@@ -344,7 +347,7 @@ namespace RENNETOR.Plugins.WindowsPrinters
             IReadOnlyDictionary<string, JsonElement>? pageSettings,
             Stream pdfStream)
         {
-            PdfDocument document = PdfDocument.LoadFromStream(pdfStream);
+            using PdfDocument document = PdfDocument.LoadFromStream(pdfStream);
 
             // Settings left unset here keep the defaults of GdiPrintSettings.
             GdiPrintSettings settings = new() { Copies = numCopies };

@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 namespace PDFiumSharp;
 
 /// <summary>
-/// A PDF document loaded into PDFium; its bytes stay pinned for the document's life.
+/// A PDF document loaded into PDFium; its bytes stay pinned until it is disposed.
 /// </summary>
-public sealed class PdfDocument
+public sealed class PdfDocument : IDisposable
 {
 	private readonly IntPtr _document;
 	private GCHandle _data;
@@ -30,12 +30,18 @@ public sealed class PdfDocument
 			.ToList();
 	}
 
-	~PdfDocument()
+	~PdfDocument() => Dispose();
+
+	/// <summary>
+	/// Closes the pages and the document in PDFium and unpins the document's bytes.
+	/// </summary>
+	public void Dispose()
 	{
 		foreach (var page in Pages)
 			Native.FPDF_ClosePage(page.Handle);
 		Native.FPDF_CloseDocument(_document);
 		_data.Free();
+		GC.SuppressFinalize(this);
 	}
 
 	/// <summary>
