@@ -18,9 +18,8 @@ namespace RENNETOR.Config
 
         public App()
         {
-            // The factory is disposed when the constructor returns, while Logger is kept and used
-            // for the app's lifetime.
-            using var factory = LoggerFactory.Create(builder =>
+            // The factory is not disposed: Logger, which it serves, is used for the app's lifetime.
+            var factory = LoggerFactory.Create(builder =>
             {
                 builder
                     .AddFilter("Microsoft", LogLevel.Warning)

@@ -89,10 +89,9 @@ namespace RENNETOR.Config
             _unsavedChanges = false;
             _serviceStatus = null;
             _logger = logger;
-            // The refresh handler is attached only when a token exists at construction; a token
-            // set later gets no handler from here.
-            if (ApiToken is not null)
-                ApiClient.TokenRefreshed += (_, _) => { OnPropertyChanged("ApiToken");  UnsavedChanges = true; };
+            // Attached whether or not a token exists yet, so a token signed in later is also saved
+            // once it is refreshed.
+            ApiClient.TokenRefreshed += (_, _) => { OnPropertyChanged("ApiToken");  UnsavedChanges = true; };
         }
         private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
         {

@@ -119,6 +119,11 @@ namespace RENNETOR.Config
         // Runs before the dialog closes, so the caller's save includes the derived address.
         ApplyAutoDerivedBaseUri(tokenInfo);
       }
+      catch (OperationCanceledException) when (_cancellationTokenSource.IsCancellationRequested)
+      {
+        // The user cancelled, and HandleCancel has already closed the dialog.
+        return;
+      }
       catch (Exception exception)
       {
         Logger.LogError(exception, "Error while acquiring token");

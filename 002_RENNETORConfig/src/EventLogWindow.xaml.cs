@@ -34,7 +34,7 @@ namespace RENNETOR.Config
             try
             {
                 Logger.LogInformation("Refreshing event log view...");
-                var eventLog = new EventLog(EVENT_LOG_NAME, ".");
+                using var eventLog = new EventLog(EVENT_LOG_NAME, ".");
                 Logger.LogInformation("Event log has {Count} total entries", eventLog.Entries.Count);
                 // Entries are oldest first, so they are reversed before taking the newest entries;
                 // the whole log is read on the UI thread.

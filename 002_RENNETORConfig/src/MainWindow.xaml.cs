@@ -133,7 +133,7 @@ namespace RENNETOR.Config
       }
     }
 
-    private void HandleLoginButtonClick(object sender, RoutedEventArgs e)
+    private async void HandleLoginButtonClick(object sender, RoutedEventArgs e)
     {
       ApplicationState.StartupErrorMessage = null;
 
@@ -142,9 +142,21 @@ namespace RENNETOR.Config
 
       if (window.DialogResult == true)
       {
-        // The task is discarded, so a failure here only reaches the user through the message box
-        // in RestartServiceSync.
-        _ = Process(SaveConfiguration());
+        // Awaited, so a failure of the save is shown here; one of the restart is also shown by
+        // RestartServiceSync.
+        try
+        {
+          await Process(SaveConfiguration());
+        }
+        catch (Exception exception)
+        {
+          MessageBox.Show(
+            $"Er is een fout opgetreden bij het opslaan: {exception.Message}",
+            "Fout bij opslaan",
+            MessageBoxButton.OK,
+            MessageBoxImage.Error
+          );
+        }
       }
     }
 
@@ -156,13 +168,12 @@ namespace RENNETOR.Config
       await RestartServiceAsync(startServiceIfNotRunning);
     }
 
-    private void HandleSaveButtonClick(object sender, RoutedEventArgs e)
+    private async void HandleSaveButtonClick(object sender, RoutedEventArgs e)
     {
-      // The task is discarded and not awaited, so this catch only sees exceptions thrown before
-      // SaveConfiguration first yields.
+      // Awaited, so this catch sees a failure of the save or of the restart.
       try
       {
-        _ = Process(SaveConfiguration(true));
+        await Process(SaveConfiguration(true));
       }
       catch (Exception exception)
       {
@@ -291,9 +302,21 @@ namespace RENNETOR.Config
       }
     }
 
-    private void HandlePickConfiguration(object sender, RoutedEventArgs e)
+    private async void HandlePickConfiguration(object sender, RoutedEventArgs e)
     {
-      _ = Process(PickConfiguration());
+      try
+      {
+        await Process(PickConfiguration());
+      }
+      catch (Exception exception)
+      {
+        MessageBox.Show(
+          $"Er is een fout opgetreden bij het kiezen van de configuratie: {exception.Message}",
+          "Fout bij kiezen configuratie",
+          MessageBoxButton.OK,
+          MessageBoxImage.Error
+        );
+      }
     }
 
     private async Task EditBaseUri()
