@@ -28,5 +28,5 @@ if [ "$(curl -s -o /dev/null -w '%{http_code}' -H "Authorization: Bearer $stored
   echo "Signed in through the stand-in; stored configuration written to $config"
 fi
 
-cd 003_RENNETORService/bin/Debug/net10.0
+cd RENNETOR.Service/bin/Debug/net10.0
 dotnet RENNETOR.Service.dll

@@ -39,7 +39,7 @@ public sealed class ServiceFixture : IDisposable
 		StoredAccessToken = State.ApiToken.AccessToken;
 		State.SaveStoredConfiguration();
 
-		_service = Start(Path.Combine(Root, "003_RENNETORService/bin", Configuration, "net10.0"), "RENNETOR.Service.dll", new StringBuilder());
+		_service = Start(Path.Combine(Root, "RENNETOR.Service/bin", Configuration, "net10.0"), "RENNETOR.Service.dll", new StringBuilder());
 		WaitFor(() => { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, 6789); return true; });
 	}
 
