@@ -12,7 +12,7 @@ public class PaymentTerminalDeviceInfo : DeviceInfo
 	/// <summary>
 	/// Adds no fields over DeviceInfo.
 	/// </summary>
-	public PaymentTerminalDeviceInfo(IPaymentTerminalDevice receiptPrinterDevice) : base(receiptPrinterDevice)
+	public PaymentTerminalDeviceInfo(IPaymentTerminalDevice paymentTerminalDevice) : base(paymentTerminalDevice)
 	{
 	}
 }
