@@ -115,7 +115,7 @@ public static class GdiPrinter
                 SupportsColor = supportsColor > 0,
                 SupportsDuplex = supportsDuplex > 0,
                 DefaultColor = devMode.dmColor == NativeMethods.DMCOLOR_COLOR,
-                DefaultLandscape = devMode.dmOrientation == 2, // DMORIENT_LANDSCAPE
+                DefaultLandscape = devMode.dmOrientation == NativeMethods.DMORIENT_LANDSCAPE,
                 DefaultPaperSource = defaultPaperSource,
                 DefaultPaperSize = defaultPaperSize,
                 PaperSources = paperSources,
