@@ -73,9 +73,7 @@ namespace RENNETOR.Common.RetailApi
                 form.Add("client_secret", _setup.ClientSecret);
             }
 
-            var fuec = new FormUrlEncodedContent(form);
-
-            var response = await PostAsync(ResolveUri("/v3/oauth2/token"), fuec, cancellationToken);
+            var response = await PostAsync(ResolveUri("/v3/oauth2/token"), new FormUrlEncodedContent(form), cancellationToken);
             await CheckOAuth2Response(response);
 
             var apiToken = await response.Content.ReadFromJsonAsync<ApiToken>(cancellationToken: cancellationToken);
@@ -111,9 +109,7 @@ namespace RENNETOR.Common.RetailApi
                 form.Add("client_secret", _setup.ClientSecret);
             }
 
-            var fuec = new FormUrlEncodedContent(form);
-
-            var response = await PostAsync(ResolveUri("/v3/oauth2/token"), fuec);
+            var response = await PostAsync(ResolveUri("/v3/oauth2/token"), new FormUrlEncodedContent(form));
             await CheckOAuth2Response(response);
 
             var apiToken = await response.Content.ReadFromJsonAsync<ApiToken>();
