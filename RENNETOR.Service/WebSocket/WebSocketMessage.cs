@@ -120,8 +120,8 @@ public class WebSocketMessageJsonConverter : JsonConverter<WebSocketMessage>
 	/// </summary>
 	public override WebSocketMessage? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
 	{
-		var reader2 = reader;
-		var headerObject = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(ref reader2, options)!;
+		var headerReader = reader;
+		var headerObject = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(ref headerReader, options)!;
 		if (!headerObject.TryGetValue(FIELD_MESSAGE_TYPE, out var messageTypeElement))
 			throw new JsonException($"Invalid message: could not find 'type' field in message");
 
