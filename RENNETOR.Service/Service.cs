@@ -383,15 +383,15 @@ public class Service : BackgroundService
 	{
 		// Only final payment-terminal states are posted to the request's callback URL, and this
 		// happens before the status goes out to clients.
-		if (deviceRequest is PaymentTerminalDeviceRequest ptdr && ptdr.Status.IsFinal())
+		if (deviceRequest is PaymentTerminalDeviceRequest paymentRequest && paymentRequest.Status.IsFinal())
 		{
 			try
 			{
-				var message = new HttpRequestMessage(HttpMethod.Post, ptdr.CallbackUrl);
+				var message = new HttpRequestMessage(HttpMethod.Post, paymentRequest.CallbackUrl);
 
-				message.Content = JsonContent.Create(PaymentApiStatusMessage.FromDeviceRequest(ptdr));
+				message.Content = JsonContent.Create(PaymentApiStatusMessage.FromDeviceRequest(paymentRequest));
 
-				_logger.LogDebug("Reporting payment request status to Smart Trade via {CallbackUrl}", ptdr.CallbackUrl);
+				_logger.LogDebug("Reporting payment request status to Smart Trade via {CallbackUrl}", paymentRequest.CallbackUrl);
 				// Blocks the device manager's event thread until the HTTP call ends. The
 				// null-forgiving operator relies on ExecuteAsync having set the token before the
 				// device manager started.
