@@ -75,13 +75,13 @@ namespace RENNETOR.Config
         public bool CanSelectConfig => _configEntryList is not null;
         public ServiceControllerStatus? ServiceStatus { get => _serviceStatus; set { if (value == _serviceStatus) return; _serviceStatus = value; OnPropertyChanged();  OnPropertyChanged("CanRestart"); } }
         public RetailApiClient ApiClient { get => _state.ApiClient; }
-        public System.Boolean HasToken { get => ApiToken is not null; }
-        public System.Windows.Visibility LoginNoticeVisible => HasToken == false ? Visibility.Visible : Visibility.Collapsed;
-        public System.Windows.Visibility TokenInfoVisible => HasToken == false ? Visibility.Collapsed : Visibility.Visible;
+        public bool HasToken { get => ApiToken is not null; }
+        public Visibility LoginNoticeVisible => HasToken == false ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility TokenInfoVisible => HasToken == false ? Visibility.Collapsed : Visibility.Visible;
         /// <summary>
         /// Shown only after sign-in while no configuration is chosen.
         /// </summary>
-        public System.Windows.Visibility ConfigurationNoticeVisible => HasToken && _state.ConfigEntry is null ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ConfigurationNoticeVisible => HasToken && _state.ConfigEntry is null ? Visibility.Visible : Visibility.Collapsed;
         public ApplicationState(ConnectorState state, ILogger? logger = null)
         {
             _state = state;
